@@ -31,91 +31,89 @@ namespace CustomTheme.Features.Feature1
 
         public override void FeatureActivated(SPFeatureReceiverProperties properties)
         {
-            using (SPWeb oWeb = (SPWeb)properties.Feature.Parent)
+            SPWeb oWeb = (SPWeb)properties.Feature.Parent;
+            // Gallery paths are built by plain concatenation, so the URL must end with a
+            // slash.
+            string relativeUrl = oWeb.ServerRelativeUrl;
+            if (!relativeUrl.EndsWith("/")) { relativeUrl += "/"; }
+
+            // Check-in list items
+            CheckinCustomList(oWeb, customlistname);
+
+            foreach (string masterpage in masterpages)
             {
-                // Gallery paths are built by plain concatenation, so the URL must end with a
-                // slash.
-                string relativeUrl = oWeb.ServerRelativeUrl;
-                if (!relativeUrl.EndsWith("/")) { relativeUrl += "/"; }
-
-                // Check-in list items
-                CheckinCustomList(oWeb, customlistname);
-
-                foreach (string masterpage in masterpages)
-                {
-                    PublishFile(oWeb.GetFile(relativeUrl + "_catalogs/masterpage/" + masterpage));
-                }
-
-                applyMaster(oWeb, true, relativeUrl);
-
-                if (oWeb.IsRootWeb)
-                {
-                    SPWebCollection allWebs = oWeb.Site.AllWebs;
-                    // Each subsite is changed and saved on its own; the root web is saved after
-                    // the loop.
-                    foreach (SPWeb childWeb in allWebs)
-                    {
-                        if (!childWeb.IsRootWeb)
-                        {
-                            // The child gets the root's relativeUrl, so every subsite points at
-                            // the master pages in the root web's gallery, not its own.
-                            applyMaster(childWeb, true, relativeUrl);
-                            childWeb.Update();
-                        }
-                    }
-                }
-
-                oWeb.Update();
+                PublishFile(oWeb.GetFile(relativeUrl + "_catalogs/masterpage/" + masterpage));
             }
+
+            applyMaster(oWeb, true, relativeUrl);
+
+            if (oWeb.IsRootWeb)
+            {
+                SPWebCollection allWebs = oWeb.Site.AllWebs;
+                // Each subsite is changed and saved on its own; the root web is saved after
+                // the loop.
+                foreach (SPWeb childWeb in allWebs)
+                {
+                    if (!childWeb.IsRootWeb)
+                    {
+                        // The child gets the root's relativeUrl, so every subsite points at
+                        // the master pages in the root web's gallery, not its own.
+                        applyMaster(childWeb, true, relativeUrl);
+                        childWeb.Update();
+                    }
+                    childWeb.Dispose();
+                }
+            }
+
+            oWeb.Update();
         }
 
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
         {
-            using (SPWeb oWeb = (SPWeb)properties.Feature.Parent)
+            SPWeb oWeb = (SPWeb)properties.Feature.Parent;
+            string relativeUrl = oWeb.ServerRelativeUrl;
+            if (!relativeUrl.EndsWith("/")) { relativeUrl += "/"; }
+
+            RemoveList(oWeb, customlistname);
+            applyMaster(oWeb, false, relativeUrl);
+
+            if (oWeb.IsRootWeb)
             {
-                string relativeUrl = oWeb.ServerRelativeUrl;
-                if (!relativeUrl.EndsWith("/")) { relativeUrl += "/"; }
-
-                RemoveList(oWeb, customlistname);
-                applyMaster(oWeb, false, relativeUrl);
-
-                if (oWeb.IsRootWeb)
+                SPWebCollection allWebs = oWeb.Site.AllWebs;
+                foreach (SPWeb childWeb in allWebs)
                 {
-                    SPWebCollection allWebs = oWeb.Site.AllWebs;
-                    foreach (SPWeb childWeb in allWebs)
+                    if (!childWeb.IsRootWeb)
                     {
-                        if (!childWeb.IsRootWeb)
-                        {
-                            // On deactivation each subsite uses its own URL, so the stock v4 or
-                            // MWSDefaultv4 pages are taken from that subsite's gallery.
-                            string childRelativeUrl = childWeb.ServerRelativeUrl;
-                            if (!childRelativeUrl.EndsWith("/")) { childRelativeUrl += "/"; }
+                        // On deactivation each subsite uses its own URL, so the stock v4 or
+                        // MWSDefaultv4 pages are taken from that subsite's gallery.
+                        string childRelativeUrl = childWeb.ServerRelativeUrl;
+                        if (!childRelativeUrl.EndsWith("/")) { childRelativeUrl += "/"; }
 
-                            applyMaster(childWeb, false, childRelativeUrl);
-                            childWeb.Update();
-                        }
+                        applyMaster(childWeb, false, childRelativeUrl);
+                        childWeb.Update();
                     }
+                    childWeb.Dispose();
                 }
-
-                oWeb.Update();
-
-                // Files are removed only after the root and every subsite have been switched back
-                // and updated, so no web still references a page when it is deleted.
-                foreach (string masterpage in masterpages)
-                {
-                    SPFile file = oWeb.GetFile(relativeUrl + "_catalogs/masterpage/" + masterpage);
-                    if (file.Exists)
-                    {
-                        // A file is published before deletion; a failed Delete is swallowed, so a
-                        // page still in use stays in the gallery and deactivation carries on.
-                        PublishFile(file);
-                        try { file.Delete(); }
-                        catch { }
-                    }
-                }
-
-                oWeb.Update();
             }
+
+            oWeb.Update();
+
+            // Files are removed only after the root and every subsite have been switched back
+            // and updated, so no web still references a page when it is deleted.
+            foreach (string masterpage in masterpages)
+            {
+                SPFile file = oWeb.GetFile(relativeUrl + "_catalogs/masterpage/" + masterpage);
+                if (file.Exists)
+                {
+                    // A file is published before deletion; a failed Delete is swallowed, so a
+                    // page still in use stays in the gallery and deactivation carries on.
+                    PublishFile(file);
+                    try { file.Delete(); }
+                    catch { }
+                }
+            }
+
+            oWeb.Update();
         }
 
         public static void applyMaster(SPWeb web, bool activating, string relativeUrl)
